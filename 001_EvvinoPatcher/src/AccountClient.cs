@@ -329,7 +329,7 @@ public sealed class AccountClient
             // An unknown code: a 429 gets the rate-limit line, anything
             // else the server's own sentence, or the fixed line when it
             // brought none.
-            : response.StatusCode == HttpStatusCode.TooManyRequests ? MESSAGES[RATE_LIMITED]
+            : response.StatusCode == (HttpStatusCode)429 ? MESSAGES[RATE_LIMITED]
             : answer?.Message ?? NO_ANSWER;
         // The raw code is returned beside the sentence so SendAsync can detect "terms_needed".
         return (message, answer?.Code);

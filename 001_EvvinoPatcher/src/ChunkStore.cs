@@ -11,6 +11,9 @@ using System.IO.Compression;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Security;
 
 namespace Evvino.Patcher;
 
@@ -65,7 +68,7 @@ public static class ChunkStore
         var buffer = new byte[BrotliEncoder.GetMaxCompressedLength(data.Length)];
         if (encoder.Compress(data, buffer, out _, out var written, isFinalBlock: true) is not OperationStatus.Done)
             throw new InvalidOperationException("A chunk didn't compress.");
-        return buffer[..written];
+        return buffer.AsSpan(0, written).ToArray();
     }
 
     /// <summary>
@@ -92,21 +95,34 @@ public static class ChunkStore
 /// </summary>
 public static class ManifestSigner
 {
+    /// <summary>The signature scheme, as BouncyCastle names it; its output is the DER sequence.</summary>
+    private const string ALGORITHM = "SHA-256withECDSA";
+
     /// <summary>Seals the manifest with an ECDSA private key, in PEM form, returning the detached signature.</summary>
     public static byte[] Sign(ReadOnlySpan<byte> manifest, string privateKeyPem)
     {
-        using var ecdsa = ECDsa.Create();
-        ecdsa.ImportFromPem(privateKeyPem);
         // The curve comes from the imported key. The DER form makes the signature's length vary
         // with the sizes of its two integers.
-        return ecdsa.SignData(manifest, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
+        var key = ReadPem(privateKeyPem);
+        var signer = SignerUtilities.GetSigner(ALGORITHM);
+        signer.Init(true, key is AsymmetricCipherKeyPair pair ? pair.Private : (AsymmetricKeyParameter)key);
+        signer.BlockUpdate(manifest.ToArray(), 0, manifest.Length);
+        return signer.GenerateSignature();
     }
 
     /// <summary>Checks a detached ECDSA signature against a PEM public key.</summary>
     public static bool Verify(ReadOnlySpan<byte> manifest, ReadOnlySpan<byte> signature, string publicKeyPem)
     {
-        using var ecdsa = ECDsa.Create();
-        ecdsa.ImportFromPem(publicKeyPem);
-        return ecdsa.VerifyData(manifest, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
+        var verifier = SignerUtilities.GetSigner(ALGORITHM);
+        verifier.Init(false, (AsymmetricKeyParameter)ReadPem(publicKeyPem));
+        verifier.BlockUpdate(manifest.ToArray(), 0, manifest.Length);
+        return verifier.VerifySignature(signature.ToArray());
+    }
+
+    /// <summary>A key, or for an "EC PRIVATE KEY" block the whole pair, out of PEM text.</summary>
+    private static object ReadPem(string pem)
+    {
+        using var reader = new StringReader(pem);
+        return new PemReader(reader).ReadObject() ?? throw new ArgumentException("No key in the PEM text.", nameof(pem));
     }
 }

@@ -300,7 +300,7 @@ public static class GameInstall
 
   /// <summary>A byte count as gigabytes, with one decimal, for showing to the person.</summary>
   public static String Size( Int64 bytes ) =>
-    string.Create( CultureInfo.CurrentCulture, $"{bytes / (Double)GIGABYTE:0.0} GB" );
+    String.Format( CultureInfo.CurrentCulture, "{0:0.0} GB", bytes / (Double)GIGABYTE );
 
   /// <summary>Whether two paths name the same folder, ignoring case and any trailing separator.</summary>
   public static Boolean SamePath( String a, String b ) =>

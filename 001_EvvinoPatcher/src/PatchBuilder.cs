@@ -22,7 +22,7 @@ public static class PatchBuilder
   /// <param name="template">Which channel this is and how it starts.</param>
   /// <param name="known">The pieces that already exist, so that they aren't written or uploaded again.</param>
   /// <param name="output">The folder the pieces are put in under their hashes.</param>
-  public static PatchManifest Build( String folder, String launcher, PatchManifest template, IReadOnlySet<String> known, String output )
+  public static PatchManifest Build( String folder, String launcher, PatchManifest template, ISet<String> known, String output )
   {
     ArgumentNullException.ThrowIfNull( template );
     ArgumentNullException.ThrowIfNull( known );
@@ -53,7 +53,7 @@ public static class PatchBuilder
   }
 
   /// <summary>Every piece that a manifest names.</summary>
-  public static IReadOnlySet<String> ChunksOf( PatchManifest? manifest ) => manifest is null
+  public static ISet<String> ChunksOf( PatchManifest? manifest ) => manifest is null
     ? new HashSet<String>()
     : manifest.Files.Concat( manifest.Launcher is { } launcher
                                ? new[] { launcher }
@@ -103,6 +103,6 @@ public static class PatchBuilder
 
     // The size is the sum of the pieces, and the hash runs over all of them in order, so it equals
     // the hash of the whole file. An empty file gets no pieces and the hash of no data.
-    return new PatchFile( Path: relative, Size: length, Hash: Convert.ToHexStringLower( file.GetHashAndReset() ), Chunks: chunks );
+    return new PatchFile( Path: relative, Size: length, Sha256: Convert.ToHexStringLower( file.GetHashAndReset() ), Chunks: chunks );
   }
 }

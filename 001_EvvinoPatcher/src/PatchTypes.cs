@@ -32,6 +32,9 @@ public enum PatchPhase
     Done
 }
 
+/// <summary>How far a phase has come: <paramref name="Done"/> of <paramref name="Total"/> files or bytes.</summary>
+public sealed record PatchProgress(PatchPhase Phase, long Done, long Total);
+
 /// <summary>What <see cref="Launcher.Start"/> did.</summary>
 public enum StartKind
 {

@@ -306,7 +306,7 @@ public sealed class PatchUpdater
         // read back.
         using (var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
         {
-            await using (var output = File.Create(building))
+            using (var output = File.Create(building))
             {
                 foreach (var chunk in file.Chunks)
                 {
@@ -354,7 +354,7 @@ public sealed class PatchUpdater
             return true;
 
         // With no matching record, the whole file is hashed.
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
 
         // Lowercase hex compared ordinally, so the list's hash must be lowercase to match.
         return Convert.ToHexStringLower(await SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false)) == file.Sha256;
@@ -387,7 +387,7 @@ public sealed class PatchUpdater
             // Opens the file on each read. ReadExactlyAsync throws if the file ends before Offset
             // + Size.
             var data = new byte[Size];
-            await using var stream = File.OpenRead(Path);
+            using var stream = File.OpenRead(Path);
             stream.Seek(Offset, SeekOrigin.Begin);
             await stream.ReadExactlyAsync(data, cancellationToken).ConfigureAwait(false);
 
