@@ -19,7 +19,7 @@ internal readonly struct BrotliEncoder : IDisposable
     }
 
     /// <summary>The most a block of this length can take once compressed: Brotli's stored blocks plus their headers.</summary>
-    public static int GetMaxCompressedLength(int inputSize) => inputSize + (inputSize >> 24) * 4 + 6;
+    public static int GetMaxCompressedLength(int inputSize) => inputSize + (inputSize >> 14) * 4 + 6;
 
     public OperationStatus Compress(
         ReadOnlySpan<byte> source, Span<byte> destination, out int bytesConsumed, out int bytesWritten, bool isFinalBlock)
