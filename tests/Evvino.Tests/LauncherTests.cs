@@ -124,6 +124,14 @@ public sealed class LauncherTests : IClassFixture<StubFixture>, IDisposable
 
     private static string Status(LauncherWindow window) => window.Progress.Status;
 
+    /// <summary>Back at the login with no session and no remembered login.</summary>
+    private void AssertForgotten(LauncherWindow window)
+    {
+        Assert.Equal(LauncherWindow.Screen.Login, window.Current);
+        Assert.Null(window.Session);
+        Assert.False(File.Exists(Path.Combine(_folder, LauncherSettings.LOGIN_FILE)));
+    }
+
     [Fact]
     public void A_new_copy_asks_for_a_full_install_folder_and_its_own_folder_leads_to_the_login() => OnUi(() =>
     {
@@ -165,9 +173,7 @@ public sealed class LauncherTests : IClassFixture<StubFixture>, IDisposable
     {
         LauncherSettings.Write(_folder, LauncherSettings.LOGIN_FILE, new RememberedLogin("ended", DateTimeOffset.UtcNow.AddDays(1)));
         var window = Open();
-        Assert.Equal(LauncherWindow.Screen.Login, window.Current);
-        Assert.Null(window.Session);
-        Assert.False(File.Exists(Path.Combine(_folder, LauncherSettings.LOGIN_FILE)));
+        AssertForgotten(window);
     });
 
     [Fact]
@@ -211,9 +217,7 @@ public sealed class LauncherTests : IClassFixture<StubFixture>, IDisposable
         var window = Open();
         LogIn(window, "player1", "correct horse");
         Click(window, window.Logout);
-        Assert.Equal(LauncherWindow.Screen.Login, window.Current);
-        Assert.Null(window.Session);
-        Assert.False(File.Exists(Path.Combine(_folder, LauncherSettings.LOGIN_FILE)));
+        AssertForgotten(window);
     });
 
     [Fact]
