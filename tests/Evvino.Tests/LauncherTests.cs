@@ -220,6 +220,45 @@ public sealed class LauncherTests : IClassFixture<StubFixture>, IDisposable
         AssertForgotten(window);
     });
 
+    /// <summary>The ids of the running programs whose command lines name <paramref name="folder"/>, with those lines.</summary>
+    private static Dictionary<int, string> Started(string folder)
+    {
+        var started = new Dictionary<int, string>();
+        foreach (var entry in Directory.GetDirectories("/proc"))
+        {
+            try
+            {
+                var line = File.ReadAllText(Path.Combine(entry, "cmdline")).Replace('\0', ' ');
+                if (int.TryParse(Path.GetFileName(entry), out var id) && line.Contains(folder)) started[id] = line;
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        }
+        return started;
+    }
+
+    [Fact]
+    public void A_copy_installed_into_another_folder_runs_from_its_exe_alone_and_updates_itself() => OnUi(() =>
+    {
+        var target = Directory.CreateDirectory(Path.Combine(_folder, "elsewhere")).FullName;
+        var copy = Path.Combine(target, GameInstall.LAUNCHER_EXE);
+        File.WriteAllBytes(copy, [.. File.ReadAllBytes(_exe), 0]);
+        var window = Open(installed: false);
+        window.FolderBox.Text = target;
+        Click(window, window.Action);
+        try
+        {
+            // Only a copy that loaded its library opens its window, swaps in the published launcher and relaunches it.
+            Pump(() => Started(target).Values.Any(line => line.Contains(SelfUpdate.UPDATED_ARGUMENT)));
+            Assert.Equal(File.ReadAllBytes(_exe), File.ReadAllBytes(copy));
+        }
+        finally
+        {
+            foreach (var id in Started(target).Keys)
+                try { Process.GetProcessById(id).Kill(); }
+                catch (Exception e) when (e is ArgumentException or InvalidOperationException) { }
+        }
+    });
+
     [Fact]
     public void The_game_is_installed_with_progress_then_started_with_the_session() => OnUi(() =>
     {
