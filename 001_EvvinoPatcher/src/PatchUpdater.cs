@@ -224,6 +224,20 @@ public sealed class PatchUpdater
         var local = IndexChunks(changed.Select(f => PatchPaths.Under(installFolder, f.Path))
             .Where(File.Exists));
 
+        // A piece that one file takes from another file's old copy is kept in the work folder first,
+        // since that copy may be replaced before the piece is read, and its offset would then be stale.
+        foreach (var (hash, target) in changed
+            .SelectMany(f => f.Chunks.Select(c => (c.Hash, PatchPaths.Under(installFolder, f.Path)))).ToList())
+        {
+            if (!local.TryGetValue(hash, out var copy) || copy.Path == target) continue;
+
+            var path = Path.Combine(work, hash);
+            await File.WriteAllBytesAsync(path + NEW_SUFFIX,
+                await copy.ReadAsync(cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
+            File.Move(path + NEW_SUFFIX, path, overwrite: true);
+            local.Remove(hash);
+        }
+
         await DownloadAsync(changed, local, work, progress, cancellationToken).ConfigureAwait(false);
 
         // Progress here is in file bytes. For sizes 10 and 30 it reports 0/40, then 10/40 before

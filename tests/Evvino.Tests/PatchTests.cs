@@ -85,13 +85,17 @@ public sealed class PatchTests : IDisposable
         Assert.Equal(new PatchProgress(PatchPhase.Done, 1, 1), reports.Last());
         Assert.Contains(reports, r => r.Phase == PatchPhase.Downloading && r.Done == r.Total && r.Total > 0);
 
-        // The next build drops a file and changes another: the dropped one leaves the folder.
+        // The next build drops a file and changes others: the dropped one leaves the folder, and a new
+        // file takes its pieces from the old copy of a file that is replaced before it.
         File.Delete(Path.Combine(_build, "empty.txt"));
         File.WriteAllText(Path.Combine(_build, "game.exe"), "the game, patched");
+        File.Move(Path.Combine(_build, "data", "world.bin"), Path.Combine(_build, "world.bak"));
+        File.WriteAllText(Path.Combine(_build, "data", "world.bin"), "the world, patched");
         var next = Publish("2");
         await Updater().UpdateAsync(await Updater().LatestAsync(CancellationToken.None), _install, null, CancellationToken.None);
 
         Assert.Equal("the game, patched", File.ReadAllText(Path.Combine(_install, "game.exe")));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(_build, "world.bak")), File.ReadAllBytes(Path.Combine(_install, "world.bak")));
         Assert.False(File.Exists(Path.Combine(_install, "empty.txt")));
         Assert.True(PatchUpdater.IsInstalled(next, _install));
         Assert.False(Directory.Exists(Path.Combine(_install, PatchUpdater.WORK_FOLDER)));
