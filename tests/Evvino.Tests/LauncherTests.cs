@@ -275,6 +275,10 @@ public sealed class LauncherTests : IClassFixture<StubFixture>, IDisposable
         var started = Path.Combine(_folder, "live", "last-start.txt");
         Pump(() => File.Exists(started));
         Assert.Contains(window.Session!.Token, File.ReadAllText(started));
+
+        // A list that the launcher's key did not sign is refused, and the window says so.
+        var unsigned = Open(settings: LauncherSettings.Load(_folder) with { ManifestPublicKey = PatchTests.KeyPair().Public });
+        Assert.Contains("isn't signed", Status(unsigned));
     });
 
     [Fact]

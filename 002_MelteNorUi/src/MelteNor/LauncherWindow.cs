@@ -327,7 +327,7 @@ internal sealed class LauncherWindow : Form
             Status(e.Message);
         }
         catch (HttpRequestException) { Status(AccountClient.MessageFor(AccountClient.NETWORK_ERROR)); }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException) { Status(e.Message); }
+        catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException) { Status(e.Message); }
         finally { Progress.Busy = false; }
     }
 
