@@ -51,17 +51,17 @@ public static class Chunker
 
     // The rolling hash. It is shifted up one bit and a byte's table value is added, so only the last 64 bytes still count in it.
     // That means two runs over the same data cut at the same places.
-    UInt64 check = 0;
+    UInt64 hash = 0;
 
     // The cut falls after the byte that decided it, so the piece is one byte longer than the index where the decision was made.
     for ( Int32 i = MIN_SIZE; i < easy; i++ )
     {
       // Hashing starts at MIN_SIZE with an empty hash, so the bytes before it never take part and
       // no cut can fall inside the first 256 KiB.
-      check = ( check << 1 ) + GEAR[ data[ i ] ];
+      hash = ( hash << 1 ) + GEAR[ data[ i ] ];
       // HARD_MASK covers the top 22 bits (20 for the 1 MiB average plus 2), so for random-looking
       // data a cut here comes only about once per 4 MiB.
-      if ( ( check & HARD_MASK ) == 0 )
+      if ( ( hash & HARD_MASK ) == 0 )
         return i + 1;
     }
 
@@ -69,10 +69,10 @@ public static class Chunker
     // function of the data alone.
     for ( Int32 i = easy; i < limit; i++ )
     {
-      check = ( check << 1 ) + GEAR[ data[ i ] ];
+      hash = ( hash << 1 ) + GEAR[ data[ i ] ];
       // EASY_MASK covers the top 18 bits, so past 1 MiB a cut comes on average every 256 KiB for
       // random-looking data.
-      if ( ( check & EASY_MASK ) == 0 )
+      if ( ( hash & EASY_MASK ) == 0 )
         return i + 1;
     }
 

@@ -96,11 +96,11 @@ public static class GameInstall
   {
     try
     {
-      String source = Path.Combine( folder, POINTER_FILE );
+      String pointer = Path.Combine( folder, POINTER_FILE );
       // A pointer that parses but has no folder, or only a relative one, is ignored the same as a
       // missing pointer.
-      return File.Exists( source )
-        ? JsonSerializer.Deserialize<Pointer>( File.ReadAllBytes( source ), JSON )?.Folder is { } installed && Path.IsPathFullyQualified( installed )
+      return File.Exists( pointer )
+        ? JsonSerializer.Deserialize<Pointer>( File.ReadAllBytes( pointer ), JSON )?.Folder is { } installed && Path.IsPathFullyQualified( installed )
           ? installed
           : null
         : null;
@@ -314,9 +314,9 @@ public static class GameInstall
   /// </summary>
   private static void Remember( String folder, String installFolder )
   {
-    String source = Path.Combine( folder, POINTER_FILE );
-    File.WriteAllBytes( source + NEW_SUFFIX, JsonSerializer.SerializeToUtf8Bytes( new Pointer( installFolder ), JSON ) );
-    File.Move( source + NEW_SUFFIX, source, overwrite: true );
+    String pointer = Path.Combine( folder, POINTER_FILE );
+    File.WriteAllBytes( pointer + NEW_SUFFIX, JsonSerializer.SerializeToUtf8Bytes( new Pointer( installFolder ), JSON ) );
+    File.Move( pointer + NEW_SUFFIX, pointer, overwrite: true );
   }
 
   /// <summary>

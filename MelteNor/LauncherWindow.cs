@@ -89,7 +89,7 @@ internal sealed class LauncherWindow : Form
         _boxes[Screen.Main] = [];
         foreach (var box in _boxes.Values.SelectMany(b => b).Distinct()) Controls.Add(box);
 
-        Layout();
+        PlaceWidgets();
         Wire();
         _timer.Tick += (_, _) => Frame();
     }
@@ -106,7 +106,7 @@ internal sealed class LauncherWindow : Form
     private string Channel => _settings.Channels[Math.Max(0, Channels.SelectedIndex)];
     private string ChannelFolder => Path.Combine(_folder, Channel);
 
-    private new void Layout()
+    private void PlaceWidgets()
     {
         MinimiseButton.Bounds = new RectangleF(WIDTH - 92, 0, 46, 30);
         CloseButton.Bounds = new RectangleF(WIDTH - 46, 0, 46, 30);

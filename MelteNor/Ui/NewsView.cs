@@ -116,10 +116,10 @@ internal sealed class NewsView
         _newsCards.Clear();
         _newsIsPlaceholder = placeholder;
         Card? current = null;
-        foreach (List<string> heading in Blocks(text))
+        foreach (List<string> block in Blocks(text))
         {
-            string first = heading[0];
-            bool isHeading = !IsBullet(first) && (first.EndsWith(':') || heading.Count == 1 && first.Length <= TITLE_MAX_LENGTH);
+            string first = block[0];
+            bool isHeading = !IsBullet(first) && (first.EndsWith(':') || block.Count == 1 && first.Length <= TITLE_MAX_LENGTH);
             if (current is null || isHeading)
             {
                 // The heading's trailing colons and periods are dropped from the title.
@@ -128,7 +128,7 @@ internal sealed class NewsView
             }
             // Only the first line of a block that follows existing lines gets the paragraph gap.
             bool newParagraph = current.Lines.Count > 0;
-            foreach (string line in isHeading ? heading.Skip(1) : heading)
+            foreach (string line in isHeading ? block.Skip(1) : block)
             {
                 bool bullet = IsBullet(line);
                 // Every bullet marker is two characters long, so [2..] removes the marker and its
@@ -191,12 +191,12 @@ internal sealed class NewsView
         // Shown cards split the width evenly after the gaps: 900 wide with 3 cards gives (900 -
         // 28) / 3 ≈ 290.7 each, and a last page with one card gets the full width.
         float width = (area.Width - GAP * (shown.Count - 1)) / shown.Count;
-        // Despite its name, this is the cards' top edge, just below the header strip.
-        float left = area.Top + HEADER_HEIGHT;
+        // The cards' top edge, just below the header strip.
+        float top = area.Top + HEADER_HEIGHT;
         for (int i = 0; i < shown.Count; i++)
         {
             Card card = shown[i];
-            card.Bounds = new RectangleF(area.Left + i * (width + GAP), left, width, area.Bottom - left);
+            card.Bounds = new RectangleF(area.Left + i * (width + GAP), top, width, area.Bottom - top);
             float inner = width - PAD * 2;
             card.TitleHeight = card.Title is null ? 0 : Measure.Text(card.Title, TitleFont(card, theme), inner).Height;
             // The sum of LineHeight over all lines; it must match the advance PaintCard uses, or
@@ -321,17 +321,17 @@ internal sealed class NewsView
             // Centers the "page / pages" label in the gap between the two arrows.
             g.DrawString(count, theme.Small, dim, LeftArrow.Right + (RightArrow.Left - LeftArrow.Right - countSize.Width) / 2, _area.Top + 5, StringFormat.GenericTypographic);
         }
-        foreach (var (boundsRect, label, direction) in new[] { (LeftArrow, LEFT, -1), (RightArrow, RIGHT, 1) })
+        foreach (var (bounds, label, direction) in new[] { (LeftArrow, LEFT, -1), (RightArrow, RIGHT, 1) })
         {
             bool hovered = _arrowHovered == direction;
-            using GraphicsPath arrow = Theme.Rounded(boundsRect, 3);
+            using GraphicsPath arrow = Theme.Rounded(bounds, 3);
             using var button = new SolidBrush(hovered ? Color.FromArgb(120, 150, 40, 20) : Theme.PANEL);
             using var buttonEdge = new Pen(hovered ? Theme.Fade(Theme.EMBER, 0.9f) : Theme.PANEL_EDGE, 1);
             using var mark = new SolidBrush(hovered ? Theme.TEXT : Theme.GOLD);
             g.FillPath(button, arrow);
             g.DrawPath(buttonEdge, arrow);
-            SizeF ms = Measure.Text(label, theme.Title);
-            g.DrawString(label, theme.Title, mark, boundsRect.Left + (boundsRect.Width - ms.Width) / 2, boundsRect.Top + (boundsRect.Height - ms.Height) / 2 - 1, StringFormat.GenericTypographic);
+            SizeF labelSize = Measure.Text(label, theme.Title);
+            g.DrawString(label, theme.Title, mark, bounds.Left + (bounds.Width - labelSize.Width) / 2, bounds.Top + (bounds.Height - labelSize.Height) / 2 - 1, StringFormat.GenericTypographic);
         }
     }
 
@@ -375,8 +375,8 @@ internal sealed class NewsView
         y += theme.Kicker.Height + 6;
         if (card.Title is { } title)
         {
-            using (var look = new SolidBrush(Color.FromArgb(255, 243, 226)))
-                g.DrawString(title, TitleFont(card, theme), look, new RectangleF(x, y, width, card.TitleHeight + 2));
+            using (var titleBrush = new SolidBrush(Color.FromArgb(255, 243, 226)))
+                g.DrawString(title, TitleFont(card, theme), titleBrush, new RectangleF(x, y, width, card.TitleHeight + 2));
             y += card.TitleHeight + TITLE_GAP;
         }
 

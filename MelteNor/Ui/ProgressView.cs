@@ -189,12 +189,12 @@ internal sealed class ProgressView
         // the bar; the clip trims it to the track.
         var head = new RectangleF(fill.Right - HEAD_GLOW, fill.Top - HEAD_GLOW, HEAD_GLOW * 2, fill.Height + HEAD_GLOW * 2);
         glow.AddEllipse(head);
-        using var brush2 = new PathGradientBrush(glow)
+        using var headBrush = new PathGradientBrush(glow)
         {
             CenterColor = Theme.Fade(HEAD, 0.9f),
             SurroundColors = [Color.Transparent],
         };
-        g.FillEllipse(brush2, head);
+        g.FillEllipse(headBrush, head);
     }
 
     private void PaintSpark(Graphics g, RectangleF bar)

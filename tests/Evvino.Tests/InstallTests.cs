@@ -106,8 +106,8 @@ public sealed class InstallTests : IDisposable
     [Fact]
     public void SpaceNeeded_counts_new_files_twice_and_takes_off_what_is_downloaded()
     {
-        PatchFile File_(string path, long size) => new(path, size, "", []);
-        var manifest = new PatchManifest(1, "1", 1, "live", DateTimeOffset.UtcNow, "a", [File_("new.bin", 100), File_("short.bin", 50), File_("same.bin", 5)]);
+        PatchFile Listed(string path, long size) => new(path, size, "", []);
+        var manifest = new PatchManifest(1, "1", 1, "live", DateTimeOffset.UtcNow, "a", [Listed("new.bin", 100), Listed("short.bin", 50), Listed("same.bin", 5)]);
         var folder = Folder();
         File.WriteAllBytes(Path.Combine(folder, "short.bin"), new byte[10]);
         File.WriteAllBytes(Path.Combine(folder, "same.bin"), new byte[5]);
