@@ -169,11 +169,8 @@ public sealed class AccountClient
 
         using var request = new HttpRequestMessage(HttpMethod.Delete, new Uri(baseUri, SESSIONS));
         request.Headers.Authorization = new AuthenticationHeaderValue(BEARER_SCHEME, session.Token);
-        {
-            // The inner braces only scope the response so that it is disposed; a network failure
-            // or cancellation still propagates.
-            using var response = await client.SendAsync(request, cancellationToken).ConfigureAwait(false);
-        }
+        // The response is only disposed; a network failure or cancellation still propagates.
+        using var response = await client.SendAsync(request, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -77,10 +77,9 @@ public static class AccountRules
       return null;
 
     StringBuilder sb = new StringBuilder( CODE_LENGTH );
-    String source    = typed;
-    for ( Int32 i = 0; i < source.Length; i++ )
+    for ( Int32 i = 0; i < typed.Length; i++ )
     {
-      Char letter = source[ i ];
+      Char letter = typed[ i ];
       // Dashes and whitespace are skipped wherever they stand, so a code typed in groups of four
       // reads the same as one typed without breaks.
       if ( letter is not CODE_GROUP_SEPARATOR && !Char.IsWhiteSpace( letter ) )

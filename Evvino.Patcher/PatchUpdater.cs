@@ -79,10 +79,8 @@ public sealed class PatchUpdater
     /// </summary>
     public async Task<PatchManifest> LatestAsync(CancellationToken cancellationToken)
     {
-        var utf8 = System.Text.Encoding.UTF8;
-
         // Trim drops a trailing newline or spaces around the published name.
-        var version = utf8.GetString(await _source.GetAsync(LATEST, cancellationToken).ConfigureAwait(false))
+        var version = System.Text.Encoding.UTF8.GetString(await _source.GetAsync(LATEST, cancellationToken).ConfigureAwait(false))
             .Trim();
 
         // Only ASCII letters and digits pass, so the name cannot add dots or slashes to the

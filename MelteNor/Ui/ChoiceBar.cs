@@ -65,8 +65,7 @@ internal sealed class ChoiceBar : Widget
             _edges[i + 1] = _edges[i] + Measure.Text(_items[i], theme.Small).Width + (PAD * 2f);
         }
 
-        float left = x, top = y, width = _edges[^1] - x;
-        Bounds = new RectangleF(left, top, width, height);
+        Bounds = new RectangleF(x, y, _edges[^1] - x, height);
     }
 
     public override void MouseMove(PointF point) => _hovered = IndexAt(point.X);
