@@ -232,7 +232,7 @@ public static class GameInstall
     }
 
     // Space that is already taken up by downloads isn't asked for a second time.
-    DirectoryInfo downloads = new DirectoryInfo( Path.Combine( installFolder, ".patch" ) );
+    DirectoryInfo downloads = new DirectoryInfo( Path.Combine( installFolder, PatchUpdater.WORK_FOLDER ) );
     // Only files directly inside .patch are counted, not those in its subfolders.
     Int64 staged = downloads.Exists
                      ? downloads.EnumerateFiles().Sum( static f => f.Length )

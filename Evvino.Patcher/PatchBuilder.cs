@@ -22,7 +22,7 @@ public static class PatchBuilder
   /// <param name="template">Which channel this is and how it starts.</param>
   /// <param name="known">The pieces that already exist, so that they aren't written or uploaded again.</param>
   /// <param name="output">The folder the pieces are put in under their hashes.</param>
-  public static PatchManifest Build( String folder, String launcher, PatchManifest template, ISet<String> known, String output )
+  public static PatchManifest Build( String folder, String? launcher, PatchManifest template, ISet<String> known, String output )
   {
     ArgumentNullException.ThrowIfNull( template );
     ArgumentNullException.ThrowIfNull( known );
@@ -36,7 +36,7 @@ public static class PatchBuilder
     // the same order of files on any machine. Only a top-level installed.json is left out.
     List<PatchFile> files = Directory.EnumerateFiles( root, "*", SearchOption.AllDirectories )
                                      .Select( path => ( Path: path, Relative: Path.GetRelativePath( root, path ).Replace( Path.DirectorySeparatorChar, '/' ) ) )
-                                     .Where( f => f.Relative != "installed.json" )
+                                     .Where( f => f.Relative != PatchUpdater.STATE_FILE )
                                      .OrderBy( f => f.Relative, StringComparer.Ordinal )
                                      .Select( f => Chunk( f.Path, f.Relative, written, output ) )
                                      .ToList();

@@ -101,7 +101,7 @@ internal static class Program
     {
         var output = Path.Combine(_published, channel.Name);
         var template = new PatchManifest(PatchManifest.CURRENT_FORMAT, "0", 1, channel.Name, DateTimeOffset.UtcNow, channel.Launch, []);
-        var built = PatchBuilder.Build(Path.Combine(_here, channel.Folder), launcher!, template, new HashSet<string>(), output);
+        var built = PatchBuilder.Build(Path.Combine(_here, channel.Folder), launcher, template, new HashSet<string>(), output);
         // The version follows the content, so a changed folder is a new build.
         var version = ChunkStore.HashOf(JsonSerializer.SerializeToUtf8Bytes(new { built.Files, built.Launcher }, JSON)).Substring(0, 12);
         var json = (built with { Version = version }).ToJson();

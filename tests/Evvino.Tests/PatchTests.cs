@@ -57,7 +57,7 @@ public sealed class PatchTests : IDisposable
     private PatchManifest Publish(string version, string? launcher = null, string channel = "live")
     {
         var template = new PatchManifest(PatchManifest.CURRENT_FORMAT, version, 1, channel, DateTimeOffset.UtcNow, "game.exe", []);
-        var manifest = PatchBuilder.Build(_build, launcher!, template, new HashSet<string>(), _published);
+        var manifest = PatchBuilder.Build(_build, launcher, template, new HashSet<string>(), _published);
         var json = manifest.ToJson();
         Directory.CreateDirectory(Path.Combine(_published, "manifests"));
         File.WriteAllBytes(Path.Combine(_published, "manifests", version + ".json"), json);
