@@ -10,7 +10,7 @@ using System.Drawing.Drawing2D;
 namespace MelteNor.Ui;
 
 /// <summary>
-/// A row of mutually exclusive options — the three-way choices from the item spec, which would be
+/// A row of mutually exclusive options, such as the game channels, which would be
 /// awkward as a stack of radio circles. The chosen option takes an ember wash.
 /// </summary>
 internal sealed class ChoiceBar : Widget
